@@ -21,6 +21,13 @@ namespace HizliAjan
         public static Control Ui;
         public static NotifyIcon Simge;
         public const string IPTAL_NEDEN = "Kodu iptal ettiniz.";
+        /// <summary>Yönetici olarak yeniden başlatma önerilebilir (program yönetici değil).</summary>
+        public static bool YoneticiDestekli;
+        /// <summary>Biten son oturum şifreyle erişimle açılmıştı.</summary>
+        public static bool SonSifreli;
+
+        /// <summary>Destek tarafı yönetici hakkı istediğinde UI iş parçacığında tetiklenir.</summary>
+        public static event Action YoneticiIstendi;
 
         /// <summary>Oturum bittiğinde bitiş nedeniyle UI iş parçacığında tetiklenir.</summary>
         public static event Action<string> BittiOlay
@@ -104,12 +111,64 @@ namespace HizliAjan
                 {
                     aktif = null;
                     sonNeden = neden;
+                    SonSifreli = o.Sifreli;
                 }
             }
             // Handlers are copied so that a concurrent unsubscribe cannot null the list before the
             // call.
             Action<string> h = cu;
             if (h != null) UiDe(delegate { h(neden); });
+        }
+
+        internal static void YoneticiIste()
+        {
+            UiDe(delegate { Action h = YoneticiIstendi; if (h != null) h(); });
+        }
+
+        /// <summary>
+        /// Bağlı oturumu devir için durdurur ve durumunu döner; bağlı oturum yoksa null.
+        /// </summary>
+        public static Dictionary<string, object> DevirHazirla()
+        {
+            Oturum o = aktif;
+            if (o == null || o.Asama != "bagli") return null;
+            o.Duraklat();
+            return o.DevirSozluk();
+        }
+
+        /// <summary>Devir olmadı: oturum kaldığı yerden sürer.</summary>
+        public static void DevirIptal()
+        {
+            Oturum o = aktif;
+            if (o != null) o.Surdur();
+        }
+
+        /// <summary>Oturum başka kopyaya geçti: sunucuya bildirmeden ve BittiOlay olmadan durur.</summary>
+        public static void Devret()
+        {
+            Oturum o;
+            lock (kilit)
+            {
+                o = aktif;
+                aktif = null;
+            }
+            if (o != null) o.Birak();
+        }
+
+        /// <summary>
+        /// Sunucunun zaten bağladığı bir oturumu bu kopyada sürdürür: yönetici devri ya da
+        /// şifreyle erişim. "o" ya da "anahtar" yoksa veya başka oturum sürüyorsa false.
+        /// </summary>
+        public static bool Devral(Dictionary<string, object> devir)
+        {
+            if (Ui == null || Json.Metin(devir, "o") == "" || Json.Metin(devir, "anahtar") == "") return false;
+            lock (kilit)
+            {
+                if (aktif != null && aktif.Asama != "bitti") return false;
+                aktif = new Oturum(devir);
+                aktif.Baslat();
+            }
+            return true;
         }
 
         /// <summary>Yerel pencere yönetimi için UI iş parçacığına gönder.</summary>
