@@ -65,7 +65,9 @@ namespace UzakSunucu
                 {
                     HttpListenerContext c;
                     try { c = dinleyici.GetContext(); } catch { return; }
-                    ThreadPool.QueueUserWorkItem(delegate { Karsila(c); });
+                    // One thread per call, not the pool: the program under test shares this
+                    // process's pool when the tests run the server in-process.
+                    new Thread(delegate () { Karsila(c); }) { IsBackground = true }.Start();
                 }
             });
             t.IsBackground = true;
@@ -147,7 +149,7 @@ namespace UzakSunucu
                 c.Response.ContentType = "application/json; charset=utf-8";
             }
             Dictionary<string, object> d = yanit as Dictionary<string, object>;
-            string satir = DateTime.Now.ToString("HH:mm:ss") + " " + islem + " o=" + (f["o"] ?? "") + " → "
+            string satir = DateTime.Now.ToString("HH:mm:ss") + " " + islem + " o=" + (f["o"] ?? (d != null && d.ContainsKey("o") ? d["o"] : "")) + " → "
                 + (d == null ? cikti.Length + " bayt" : d["durum"] + (d.ContainsKey("kod") ? " kod=" + d["kod"] : "")
                 + (d.ContainsKey("mesaj") ? " " + d["mesaj"] : "") + (d.ContainsKey("no") ? " no=" + d["no"] : ""));
             lock (Satirlar) Satirlar.Add(satir);
