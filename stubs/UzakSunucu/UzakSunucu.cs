@@ -156,6 +156,9 @@ namespace UzakSunucu
             Console.WriteLine(satir);
             try
             {
+                // Every connection is closed after its reply, so that no client call can wait on an
+                // idle kept-alive connection that Mono's listener has already let go.
+                c.Response.KeepAlive = false;
                 c.Response.ContentLength64 = cikti.Length;
                 c.Response.OutputStream.Write(cikti, 0, cikti.Length);
                 c.Response.Close();

@@ -29,7 +29,8 @@ namespace HizliAjan.Tests
         static Ortam()
         {
             // The silent sound device of stubs/ses (the window sounds spin without one).
-            string kok = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Ortam).Assembly.Location), "../../../../.."));
+            string kok = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(Ortam).Assembly.CodeBase).LocalPath), "../../../../.."));
+            Assert.True(File.Exists(Path.Combine(kok, "stubs/ses/asound.conf")));
             Environment.SetEnvironmentVariable("ALSA_CONFIG_PATH", Path.Combine(kok, "stubs/ses/asound.conf"));
             foreach (string k in new[] { Gunluk.Klasor, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads") })
                 if (Directory.Exists(k)) Directory.Delete(k, true);
@@ -70,7 +71,7 @@ namespace HizliAjan.Tests
                 if (v != null && !v.Equals(false)) return v;
                 Thread.Sleep(100);
             }
-            throw new Exception("Beklenen olmadı: " + ne);
+            throw new Exception("Beklenen olmadı: " + ne + Environment.NewLine + string.Join(Environment.NewLine, Gunluk.Metin().Split('\n').Reverse().Take(15).Reverse()));
         }
 
         public static T Pencere<T>(Func<T, bool> uyan = null) where T : Form
