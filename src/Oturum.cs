@@ -63,9 +63,9 @@ namespace HizliAjan
 
         int Kalan() { return Math.Max(0, (int)Math.Ceiling((kodBitis - DateTime.Now).TotalSeconds)); }
 
-        static void Arkada(ThreadStart is_)
+        static void Arkada(ThreadStart isle)
         {
-            ThreadPool.QueueUserWorkItem(delegate { is_(); });
+            ThreadPool.QueueUserWorkItem(delegate { isle(); });
         }
 
         /// <summary>Sunucudan yeni kod ister; hata yoksa null döner.</summary>
@@ -394,19 +394,19 @@ namespace HizliAjan
 
         void DosyaGonder(string yol)
         {
-            string ad_ = Path.GetFileName(yol), hata = null;
+            string dosyaAdi = Path.GetFileName(yol), hata = null;
             try
             {
-                Dictionary<string, object> r = UzakAg.Dosyali("dosya", "d", Sorgu() + "&" + UzakAg.Form("ad", ad_), File.ReadAllBytes(yol), 120000);
+                Dictionary<string, object> r = UzakAg.Dosyali("dosya", "d", Sorgu() + "&" + UzakAg.Form("ad", dosyaAdi), File.ReadAllBytes(yol), 120000);
                 if (Json.Metin(r, "durum") != "tamam") hata = Json.Metin(r, "mesaj");
             }
             catch (Exception e) { hata = e.Message; }
-            Gunluk.Yaz("Uzaktan Yardım: dosya " + ad_ + (hata == null ? " gönderildi" : " gönderilemedi — " + hata));
+            Gunluk.Yaz("Uzaktan Yardım: dosya " + dosyaAdi + (hata == null ? " gönderildi" : " gönderilemedi — " + hata));
             UzakOturum.UiDe(delegate
             {
                 if (UzakOturum.Simge == null) return;
-                if (hata == null) UzakOturum.Simge.ShowBalloonTip(4000, "Dosya gönderildi", ad_, ToolTipIcon.Info);
-                else UzakOturum.Simge.ShowBalloonTip(6000, "Dosya gönderilemedi", ad_ + ": " + hata, ToolTipIcon.Warning);
+                if (hata == null) UzakOturum.Simge.ShowBalloonTip(4000, "Dosya gönderildi", dosyaAdi, ToolTipIcon.Info);
+                else UzakOturum.Simge.ShowBalloonTip(6000, "Dosya gönderilemedi", dosyaAdi + ": " + hata, ToolTipIcon.Warning);
             });
         }
 

@@ -126,9 +126,9 @@ namespace HizliAjan
             catch (Exception e) { Gunluk.Yaz("Şifreyle erişim: yanıt gönderilemedi — " + e.Message); }
         }
 
-        static string Ozet(string sifre, string tuz_)
+        static string Ozet(string sifre, string tuzu)
         {
-            using (Rfc2898DeriveBytes k = new Rfc2898DeriveBytes(sifre, Convert.FromBase64String(tuz_), 10000))
+            using (Rfc2898DeriveBytes k = new Rfc2898DeriveBytes(sifre, Convert.FromBase64String(tuzu), 10000))
                 return Convert.ToBase64String(k.GetBytes(32));
         }
 
