@@ -149,7 +149,7 @@ namespace HizliAjan.Tests
         /// <summary>Starts the program itself, as a user would, with this run's folders.</summary>
         public static Process Program(string argumanlar)
         {
-            ProcessStartInfo p = new ProcessStartInfo("mono", "\"" + typeof(Oturum).Assembly.Location + "\" " + argumanlar);
+            ProcessStartInfo p = new ProcessStartInfo("mono", "\"" + new Uri(typeof(Oturum).Assembly.CodeBase).LocalPath + "\" " + argumanlar);
             p.UseShellExecute = false;
             p.RedirectStandardError = true;
             p.RedirectStandardOutput = true;
