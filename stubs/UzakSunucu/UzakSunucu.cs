@@ -271,7 +271,7 @@ namespace UzakSunucu
                 case "destek_durum":
                     return Sozluk("asama", o.Asama, "kontrol", o.Kontrol, "ad", o.Ad, "tel", o.Tel, "izleyenler", Izleyen(o),
                         "mesajlar", o.Mesajlar.ToArray(), "neden", o.Neden,
-                        "dosyalar", o.Gelen.Select(x => Sozluk("no", x.Key, "ad", x.Value.Key, "boy", x.Value.Value.Length)).ToArray());
+                        "dosyalar", o.Gelen.Select(x => new Dictionary<string, object> { { "no", x.Key }, { "ad", x.Value.Key }, { "boy", x.Value.Value.Length } }).ToArray());
                 case "destek_kare":
                     if (o.Kare == null) return Hata("Henüz kare yok.");
                     return o.Kare;
