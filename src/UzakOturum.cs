@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using System.Windows.Forms;
 
 namespace HizliAjan
@@ -16,7 +15,6 @@ namespace HizliAjan
         static readonly object kilit = new object();
         static Oturum aktif;
         static string sonNeden = "";
-        static Action<string> cu;
 
         public static Control Ui;
         public static NotifyIcon Simge;
@@ -30,29 +28,7 @@ namespace HizliAjan
         public static event Action YoneticiIstendi;
 
         /// <summary>Oturum bittiğinde bitiş nedeniyle UI iş parçacığında tetiklenir.</summary>
-        public static event Action<string> BittiOlay
-        {
-            add
-            {
-                Action<string> eski, yeni;
-                do
-                {
-                    eski = cu;
-                    yeni = (Action<string>)Delegate.Combine(eski, value);
-                }
-                while (Interlocked.CompareExchange(ref cu, yeni, eski) != eski);
-            }
-            remove
-            {
-                Action<string> eski, yeni;
-                do
-                {
-                    eski = cu;
-                    yeni = (Action<string>)Delegate.Remove(eski, value);
-                }
-                while (Interlocked.CompareExchange(ref cu, yeni, eski) != eski);
-            }
-        }
+        public static event Action<string> BittiOlay;
 
         public static Dictionary<string, object> Baslat(string kaynak, string erpKullanici)
         {
@@ -116,7 +92,7 @@ namespace HizliAjan
             }
             // Handlers are copied so that a concurrent unsubscribe cannot null the list before the
             // call.
-            Action<string> h = cu;
+            Action<string> h = BittiOlay;
             if (h != null) UiDe(delegate { h(neden); });
         }
 
