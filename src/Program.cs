@@ -172,10 +172,8 @@ namespace HizliAjan {
     }
 
     private static void Bitti(string neden) {
-      // Exact text match: if this message changes in UzakOturum, cancelling leads to the "Bağlantı
-      // bitti" window instead of Cik.
       if (UzakOturum.SonSifreli) return;                   // şifreyle erişim akışı sürüyor
-      if (neden == "Kodu iptal ettiniz.") { Cik(); return; }
+      if (neden == UzakOturum.IPTAL_NEDEN) { Cik(); return; }
       Durum("Bağlantı bitti", neden, true);
     }
 
@@ -225,8 +223,7 @@ namespace HizliAjan {
     private readonly Button yeni, kapat;
     private bool sessiz;
 
-    public DurumPenceresi()
-        : base() {
+    public DurumPenceresi() {
       Text = "NorriRo Destek";
       FormBorderStyle = FormBorderStyle.FixedSingle;
       MaximizeBox = false; MinimizeBox = true;
@@ -274,7 +271,7 @@ namespace HizliAjan {
     // "Tanı bilgisini kopyala" bunu panoya alır.
     public static readonly string Klasor = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelteLorDestek");
     private static readonly object kilit = new object();
-    private static readonly System.Collections.Generic.Queue<string> satirlar = new System.Collections.Generic.Queue<string>();
+    private static readonly Queue<string> satirlar = new Queue<string>();
 
     public static void Yaz(string metin) {
       lock (kilit) {
