@@ -171,30 +171,30 @@ namespace HizliAjan
             Rectangle ekran)
         {
             ekranAlan = ekran;
-            PictureBox logo2 = UzakTema.LogoKutu(true, 12, 14, 16);
+            PictureBox logo = UzakTema.LogoKutu(true, 12, 14, 16);
             // Every control's x position is shifted by the logo width plus 16 px. Without a logo
             // the shift is 0.
-            int lg2 = logo2 != null ? logo2.Width + 16 : 0;  // logo payı
+            int logoPayi = logo != null ? logo.Width + 16 : 0;  // logo payı
             FormBorderStyle = FormBorderStyle.None;
             TopMost = true;
             ShowInTaskbar = false;
             BackColor = UzakTema.MorKoyu;
             // The last control ends at 878 + 34 = 912, which leaves an 8 px right margin.
-            ClientSize = new Size(920 + lg2, 44);
+            ClientSize = new Size(920 + logoPayi, 44);
             StartPosition = FormStartPosition.Manual;
             // The bar is centred horizontally, 6 px below the top of the area. For example, with a
             // 1920 px area and a 920 px bar, Left is 500.
             Location = new Point(ekran.Left + (ekran.Width - Width) / 2, ekran.Top + 6);
             kimMetni = (string.IsNullOrEmpty(ad) ? "Destek" : ad) + " ekranınızı görüyor";
 
-            if (logo2 != null) Controls.Add(logo2);
+            if (logo != null) Controls.Add(logo);
 
             yazi = new TekSatir();
             yazi.Text = "● " + kimMetni;
             yazi.ForeColor = Color.White;
             yazi.BackColor = UzakTema.MorKoyu;
             yazi.Font = UzakTema.Yazi(9.5f, FontStyle.Bold);
-            yazi.SetBounds(12 + lg2, 0, 380, 44);
+            yazi.SetBounds(12 + logoPayi, 0, 380, 44);
             // Şerit etiketten tutularak yatayda sürüklenebilir.
             yazi.MouseDown += delegate(object s, MouseEventArgs e) { surukX = e.X; };
             yazi.MouseUp += delegate { surukX = -1; KorunanYaz(); };
@@ -206,31 +206,31 @@ namespace HizliAjan
             kontrol.Checked = kontrolIzni;
             kontrol.ForeColor = Color.White;
             kontrol.Font = UzakTema.Yazi(9, FontStyle.Bold);
-            kontrol.SetBounds(396 + lg2, 10, 104, 24);
+            kontrol.SetBounds(396 + logoPayi, 10, 104, 24);
             kontrol.CheckedChanged += delegate
             { if (KontrolDegisti != null) KontrolDegisti(this, EventArgs.Empty); };
 
             // Mesaj / Dosya gönder / Bağlantıyı kes
             Button msj = UzakTema.Dugme("Mesaj", Color.FromArgb(58, 48, 160), Color.White);
-            msj.SetBounds(504 + lg2, 6, 80, 32);
+            msj.SetBounds(504 + logoPayi, 6, 80, 32);
             msj.Height = 32;
             msj.Click += delegate { if (Mesaj != null) Mesaj(this, EventArgs.Empty); };
             Button dsy = UzakTema.Dugme("Dosya gönder", Color.FromArgb(58, 48, 160), Color.White);
-            dsy.SetBounds(590 + lg2, 6, 130, 32);
+            dsy.SetBounds(590 + logoPayi, 6, 130, 32);
             dsy.Height = 32;
             dsy.Click += delegate { if (Dosya != null) Dosya(this, EventArgs.Empty); };
-            Button k = UzakTema.Dugme("Bağlantıyı kes", UzakTema.Kirmizi, Color.White);
-            k.SetBounds(726 + lg2, 6, 146, 32);
-            k.Height = 32;
-            k.Click += delegate { if (Kes != null) Kes(this, EventArgs.Empty); };
+            Button kes = UzakTema.Dugme("Bağlantıyı kes", UzakTema.Kirmizi, Color.White);
+            kes.SetBounds(726 + logoPayi, 6, 146, 32);
+            kes.Height = 32;
+            kes.Click += delegate { if (Kes != null) Kes(this, EventArgs.Empty); };
             // Küçültme: şerit köşe düğmesine dönüşür.
             Button kucult = UzakTema.Dugme("▴", Color.FromArgb(58, 48, 160), Color.White);
-            kucult.SetBounds(878 + lg2, 6, 34, 32);
+            kucult.SetBounds(878 + logoPayi, 6, 34, 32);
             kucult.Height = 32;
             kucult.AccessibleName = "Şeridi küçült";
             kucult.Click += delegate { Kucult(); };
 
-            Controls.AddRange(new Control[] { yazi, kontrol, msj, dsy, k, kucult });
+            Controls.AddRange(new Control[] { yazi, kontrol, msj, dsy, kes, kucult });
 
             kose = new KoseDugmesi();
             kose.Ac += delegate { Ac(); };
@@ -246,9 +246,9 @@ namespace HizliAjan
         {
             sonSure = sn;
             // Minutes do not wrap at 60. For example, 125 shows "02:05" and 3725 shows "62:05".
-            string dk = (sn / 60).ToString("00"), sn2 = (sn % 60).ToString("00");
-            yazi.Text = "● " + kimMetni + " · " + dk + ":" + sn2;
-            kose.Sure(dk + ":" + sn2);
+            string dk = (sn / 60).ToString("00"), saniye = (sn % 60).ToString("00");
+            yazi.Text = "● " + kimMetni + " · " + dk + ":" + saniye;
+            kose.Sure(dk + ":" + saniye);
         }
         public void Izleyenler(string metin)
         {
@@ -356,35 +356,35 @@ namespace HizliAjan
             BackColor = Color.White;
             StartPosition = FormStartPosition.CenterScreen;
 
-            Label id = new Label();
-            id.Text = (string.IsNullOrEmpty(kim) ? "Destek" : kim) + " size dosya gönderdi";
-            id.Font = UzakTema.Yazi(13, FontStyle.Bold);
-            id.ForeColor = UzakTema.MorKoyu;
-            id.SetBounds(20, 16, 420, 28);
-            Label ay = new Label();
-            ay.Text = ad + "  (" + BoyMetin(boy) + ")";
-            ay.AutoEllipsis = true;
-            ay.Font = UzakTema.Yazi(11, FontStyle.Bold);
-            ay.ForeColor = UzakTema.Mor;
-            ay.SetBounds(20, 52, 420, 24);
-            Label no = new Label();
-            no.Text = "Kaydet derseniz İndirilenler ▸ NorriRo Destek klasörüne iner ve klasör açılır."
+            Label baslik = new Label();
+            baslik.Text = (string.IsNullOrEmpty(kim) ? "Destek" : kim) + " size dosya gönderdi";
+            baslik.Font = UzakTema.Yazi(13, FontStyle.Bold);
+            baslik.ForeColor = UzakTema.MorKoyu;
+            baslik.SetBounds(20, 16, 420, 28);
+            Label dosyaYazi = new Label();
+            dosyaYazi.Text = ad + "  (" + BoyMetin(boy) + ")";
+            dosyaYazi.AutoEllipsis = true;
+            dosyaYazi.Font = UzakTema.Yazi(11, FontStyle.Bold);
+            dosyaYazi.ForeColor = UzakTema.Mor;
+            dosyaYazi.SetBounds(20, 52, 420, 24);
+            Label bilgi = new Label();
+            bilgi.Text = "Kaydet derseniz İndirilenler ▸ NorriRo Destek klasörüne iner ve klasör açılır."
                 + " Tanımıyorsanız Reddet deyin.";
-            no.Font = UzakTema.Yazi(9, FontStyle.Regular);
-            no.ForeColor = UzakTema.Silik;
-            no.SetBounds(20, 84, 420, 38);
+            bilgi.Font = UzakTema.Yazi(9, FontStyle.Regular);
+            bilgi.ForeColor = UzakTema.Silik;
+            bilgi.SetBounds(20, 84, 420, 38);
             if (genel)
             {
                 // Gönderen destek çalışanı değilse uyarı gösterilir.
-                no.Text = "⚠ Gönderen NorriRo çalışanı DEĞİL. Tanımıyorsanız"
+                bilgi.Text = "⚠ Gönderen NorriRo çalışanı DEĞİL. Tanımıyorsanız"
                     + " ya da beklemediğiniz bir dosyaysa Reddet'e basın.";
-                no.Font = UzakTema.Yazi(9, FontStyle.Bold);
-                no.ForeColor = Color.FromArgb(154, 52, 18);
-                no.BackColor = Color.FromArgb(255, 244, 229);
-                no.Padding = new Padding(8, 5, 8, 5);
+                bilgi.Font = UzakTema.Yazi(9, FontStyle.Bold);
+                bilgi.ForeColor = Color.FromArgb(154, 52, 18);
+                bilgi.BackColor = Color.FromArgb(255, 244, 229);
+                bilgi.Padding = new Padding(8, 5, 8, 5);
                 // The warning box is taller and starts 2 px higher, and still ends before the
                 // buttons at y 146.
-                no.SetBounds(20, 82, 420, 50);
+                bilgi.SetBounds(20, 82, 420, 50);
             }
             Button red = UzakTema.Dugme("Reddet", Color.FromArgb(241, 240, 246), UzakTema.MorKoyu);
             red.SetBounds(20, 146, 200, 42);
@@ -393,7 +393,7 @@ namespace HizliAjan
             kaydet.SetBounds(240, 146, 200, 42);
             kaydet.Click += delegate { Bitir(true); };
 
-            Controls.AddRange(new Control[] { id, ay, no, red, kaydet });
+            Controls.AddRange(new Control[] { baslik, dosyaYazi, bilgi, red, kaydet });
             // Escape counts as Reddet, so the result is false.
             CancelButton = red;
         }
